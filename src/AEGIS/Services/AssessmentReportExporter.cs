@@ -23,7 +23,7 @@ public sealed class AssessmentReportExporter
             ("AEGIS deployment assessment", true),
             ("Domain: " + GetText(root, "Domain"), false),
             ("Generated: " + GetText(root, "GeneratedAt"), false),
-            (string.Join("   ", findings.GroupBy(f => GetText(f, "Status")).Select(g => $"{g.Key}: {g.Count()}")), false),
+            (string.Join("   ", new[] { "PASS", "FAIL", "INFO", "ERROR" }.Select(status => $"{status}: {findings.Count(f => GetText(f, "Status") == status)}")), false),
             (string.Empty, false)
         };
 

@@ -32,7 +32,7 @@ public sealed class DeploymentSelectionRunner
     internal static string CreateRunDirectory(string kind)
     {
         return Directory.CreateDirectory(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
             "AEGIS",
             kind,
             DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"))).FullName;
