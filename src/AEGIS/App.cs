@@ -1,11 +1,18 @@
 using AEGIS.Views;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.XamlTypeInfo;
 
 namespace AEGIS;
 
-public sealed class App : Application
+/// <summary>
+/// The application without App.xaml: it hands the WinUI controls' XAML metadata on itself, as the
+/// XAML compiler's generated code would, and opens one window showing MainPage.
+/// </summary>
+public sealed class App : Application, IXamlMetadataProvider
 {
+    private readonly XamlControlsXamlMetaDataProvider _controlsMetadata = new();
     private Window? _window;
 
     public static IntPtr WindowHandle { get; private set; }
@@ -24,5 +31,20 @@ public sealed class App : Application
         _window = new Window { Title = "AEGIS", Content = new MainPage() };
         _window.Activate();
         WindowHandle = WinRT.Interop.WindowNative.GetWindowHandle(_window);
+    }
+
+    public IXamlType GetXamlType(Type type)
+    {
+        return _controlsMetadata.GetXamlType(type);
+    }
+
+    public IXamlType GetXamlType(string fullName)
+    {
+        return _controlsMetadata.GetXamlType(fullName);
+    }
+
+    public XmlnsDefinition[] GetXmlnsDefinitions()
+    {
+        return _controlsMetadata.GetXmlnsDefinitions();
     }
 }

@@ -37,10 +37,12 @@ public sealed class MainPage : Page
                 24,
                 new TextBlock { Text = "AEGIS", FontSize = 28 },
                 Text(nameof(MainPageViewModel.LocalEnvironmentSummary)),
-                Show(nameof(MainPageViewModel.FreeEvaluationNoticeVisibility), Text(nameof(MainPageViewModel.LicenseStatusText))),
-                Show(nameof(MainPageViewModel.LicensedNoticeVisibility), Text(nameof(MainPageViewModel.LicenseStatusText))),
-                Show(nameof(MainPageViewModel.UnlicensedButtonVisibility), Command("Import license", nameof(MainPageViewModel.ImportLicenseCommand))),
-                Bind(new ProgressBar { IsIndeterminate = true }, UIElement.VisibilityProperty, nameof(MainPageViewModel.IsBusy), converter: new BusyVisibilityConverter()),
+                Row(
+                    Show(nameof(MainPageViewModel.FreeEvaluationNoticeVisibility), new TextBlock { Text = "FREE EVALUATION" }),
+                    Show(nameof(MainPageViewModel.LicensedNoticeVisibility), new TextBlock { Text = "LICENSED" }),
+                    Text(nameof(MainPageViewModel.LicenseStatusText)),
+                    Show(nameof(MainPageViewModel.UnlicensedButtonVisibility), Command("Import license", nameof(MainPageViewModel.ImportLicenseCommand)))),
+                Bind(new ProgressBar(), ProgressBar.IsIndeterminateProperty, nameof(MainPageViewModel.IsBusy)),
                 Show(
                     nameof(MainPageViewModel.WorkflowModeSelectionVisibility),
                     Row(
@@ -193,14 +195,13 @@ public sealed class MainPage : Page
         return Bind(button, Control.BorderBrushProperty, brushName + "BorderBrush");
     }
 
-    private static T Bind<T>(T element, DependencyProperty property, string path, BindingMode mode = BindingMode.OneWay, IValueConverter? converter = null)
+    private static T Bind<T>(T element, DependencyProperty property, string path, BindingMode mode = BindingMode.OneWay)
         where T : FrameworkElement
     {
         element.SetBinding(property, new Binding
         {
             Path = new PropertyPath(path),
             Mode = mode,
-            Converter = converter,
             UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
         });
         return element;
@@ -247,18 +248,5 @@ public sealed class MainPage : Page
         StackPanel panel = Stack(8, children);
         panel.Orientation = Orientation.Horizontal;
         return panel;
-    }
-
-    private sealed class BusyVisibilityConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, string language)
-        {
-            return value is true ? Visibility.Visible : Visibility.Collapsed;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, string language)
-        {
-            throw new NotSupportedException();
-        }
     }
 }
