@@ -15,12 +15,12 @@ namespace AEGIS.Views;
 public sealed class MainPage : Page
 {
     private const string FindingTemplate =
-        "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>" +
-        "<StackPanel Margin='0,4'><TextBlock FontWeight='SemiBold'><Run Text='{Binding Status}'/><Run Text='  '/>" +
-        "<Run Text='{Binding Category}'/><Run Text='  '/><Run Text='{Binding Item}'/></TextBlock>" +
+        "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><StackPanel Margin='0,4'>" +
+        "<StackPanel Orientation='Horizontal' Spacing='8'><TextBlock FontWeight='SemiBold' Text='{Binding Status}'/>" +
+        "<TextBlock FontWeight='SemiBold' Text='{Binding Category}'/><TextBlock FontWeight='SemiBold' Text='{Binding Item}'/></StackPanel>" +
         "<TextBlock TextWrapping='Wrap' Text='{Binding Message}'/>" +
-        "<TextBlock TextWrapping='Wrap'><Run Text='Expected: '/><Run Text='{Binding Expected}'/><Run Text='   Actual: '/>" +
-        "<Run Text='{Binding Actual}'/></TextBlock></StackPanel></DataTemplate>";
+        "<StackPanel Orientation='Horizontal' Spacing='8'><TextBlock Text='Expected:'/><TextBlock Text='{Binding Expected}'/>" +
+        "<TextBlock Text='Actual:'/><TextBlock Text='{Binding Actual}'/></StackPanel></StackPanel></DataTemplate>";
 
     private readonly MainPageViewModel _viewModel = new();
     private readonly StackPanel _selectionTree = new() { Spacing = 4 };
