@@ -40,13 +40,15 @@ public sealed class AssessmentReportExporter
         using PdfDocument document = new PdfDocument();
         var regular = new XFont(FontFamily, 9, XFontStyle.Regular);
         var bold = new XFont(FontFamily, 9, XFontStyle.Bold);
+        double width = new PdfPage().Width - 2 * Margin;
+        using XGraphics measure = XGraphics.CreateMeasureContext(new XSize(width, 100), XGraphicsUnit.Point, XPageDirection.Downwards);
         XGraphics? graphics = null;
         double y = 0;
 
         foreach ((string text, bool isBold) in lines)
         {
             XFont font = isBold ? bold : regular;
-            foreach (string line in Wrap(text, font))
+            foreach (string line in Wrap(text, font, measure, width))
             {
                 if (graphics is null || y > graphics.PageSize.Height - Margin)
                 {
@@ -68,10 +70,8 @@ public sealed class AssessmentReportExporter
     /// <summary>
     /// Breaks a text into lines at spaces (or anywhere, for a longer word) so each fits the page.
     /// </summary>
-    private static IEnumerable<string> Wrap(string text, XFont font)
+    private static IEnumerable<string> Wrap(string text, XFont font, XGraphics measure, double width)
     {
-        double width = new PdfPage().Width - 2 * Margin;
-        using XGraphics measure = XGraphics.CreateMeasureContext(new XSize(width, 100), XGraphicsUnit.Point, XPageDirection.Downwards);
         string line = string.Empty;
         foreach (char character in text)
         {
