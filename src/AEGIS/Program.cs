@@ -1,3 +1,4 @@
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS;
 
@@ -11,6 +12,12 @@ public static class Program
         // Loads the Windows App runtime that ships beside the program before any WinUI type is used.
         NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         WinRT.ComWrappersSupport.InitializeComWrappers();
-        Application.Start(_ => new App());
+        Application.Start(_ =>
+        {
+            // Lets every await in the view model resume on the UI thread.
+            SynchronizationContext.SetSynchronizationContext(
+                new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
+            new App();
+        });
     }
 }
