@@ -44,6 +44,8 @@ public sealed class AssessmentTests
         leaves["GPO 'AEGIS Tier0 Baseline' at 'OU=Tier0'"].IsChecked = true;
 
         AssertLocked(leaves["AEGIS Tier0 Baseline"], leaves["Tier0"]);
+        AssertLocked(leaves["AEGIS-T0-Admins"]);
+        Assert.True(leaves["AEGIS-T0-Admins -> AEGIS-T0-Operators"].IsSelectable);
     }
 
     [Fact]

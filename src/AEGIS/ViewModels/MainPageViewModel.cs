@@ -1625,8 +1625,8 @@ public partial class MainPageViewModel : ObservableObject
     /// <summary>
     /// Recomputes locks and auto-checks across the whole selection tree, and runs after every user
     /// change to a checkbox. Selectability is first reset from IsAlreadyPresent on every leaf. Each
-    /// checked leaf then re-locks what it depends on. So a lock lasts only while the leaf that
-    /// caused it stays checked.
+    /// checked leaf that the previous pass did not lock then re-locks what it depends on. So a lock
+    /// lasts only while the leaf that caused it stays checked.
     /// </summary>
     private void ApplyDeploymentDependencies()
     {
@@ -1637,6 +1637,9 @@ public partial class MainPageViewModel : ObservableObject
         try
         {
             var leaves = GetDeploymentLeafNodes();
+            // A leaf locked by the previous pass was pulled in as a dependency, so it does not lock
+            // anything in turn. Otherwise a group and its membership lock each other for good.
+            var lockedLeaves = leaves.Where(node => !node.IsSelectable).ToHashSet();
 
             // If an object already exists in AD/GPO, do not allow selecting it for deployment.
             foreach (var leaf in leaves)
@@ -1647,7 +1650,7 @@ public partial class MainPageViewModel : ObservableObject
             // Dependency rules:
             // AD-GroupMembership <- AD-Group <- AD-OU
             // GPO-Link <- GPO
-            foreach (var selectedLeaf in leaves.Where(node => node.IsChecked == true && !node.IsAlreadyPresent).ToArray())
+            foreach (var selectedLeaf in leaves.Where(node => node.IsChecked == true && !node.IsAlreadyPresent && !lockedLeaves.Contains(node)).ToArray())
             {
                 // The outer loop walks a snapshot taken before this pass checks anything. A
                 // dependency checked here is not expanded again in the same pass. Chains such as
