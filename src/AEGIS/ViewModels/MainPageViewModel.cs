@@ -6,11 +6,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
-using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 using System.Text.Json;
-using System.Windows.Input;
 using Windows.UI;
 
 namespace AEGIS.ViewModels;
@@ -24,10 +22,10 @@ public partial class MainPageViewModel : ObservableObject
     /// </summary>
     private bool _isUpdatingDeploymentDependencies;
         private readonly PowerShellRunner _powerShellRunner = new();
-        private readonly Services.DeploymentAssessmentRunner _assessmentRunner = new();
-        private readonly Services.AssessmentReportExporter _assessmentReportExporter = new();
+        private readonly DeploymentAssessmentRunner _assessmentRunner = new();
+        private readonly AssessmentReportExporter _assessmentReportExporter = new();
         private readonly DeploymentSelectionRunner _deploymentSelectionRunner = new();
-        private readonly Services.EmergencyRecoveryRunner _emergencyRecoveryRunner = new();
+        private readonly EmergencyRecoveryRunner _emergencyRecoveryRunner = new();
 
         private int _currentStep = 1;
         private string _domainName = string.Empty;
@@ -76,9 +74,9 @@ public partial class MainPageViewModel : ObservableObject
     }
     public bool IsLicensed => LicenseManager.IsLicensed;
     public string LicenseStatusText => LicenseManager.LicenseStatusText;
-    public Microsoft.UI.Xaml.Visibility UnlicensedButtonVisibility => LicenseManager.IsLicensed ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
-    public Microsoft.UI.Xaml.Visibility FreeEvaluationNoticeVisibility => LicenseManager.IsLicensed ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
-    public Microsoft.UI.Xaml.Visibility LicensedNoticeVisibility => LicenseManager.IsLicensed ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+    public Visibility UnlicensedButtonVisibility => LicenseManager.IsLicensed ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility FreeEvaluationNoticeVisibility => LicenseManager.IsLicensed ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility LicensedNoticeVisibility => LicenseManager.IsLicensed ? Visibility.Visible : Visibility.Collapsed;
 
     private bool _hasWorkflowModeSelection;
     public bool HasWorkflowModeSelection
@@ -112,8 +110,8 @@ public partial class MainPageViewModel : ObservableObject
         }
     }
 
-    public Microsoft.UI.Xaml.Visibility WorkflowModeSelectionVisibility => HasWorkflowModeSelection ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
-    public Microsoft.UI.Xaml.Visibility WorkflowContentVisibility => HasWorkflowModeSelection ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+    public Visibility WorkflowModeSelectionVisibility => HasWorkflowModeSelection ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility WorkflowContentVisibility => HasWorkflowModeSelection ? Visibility.Visible : Visibility.Collapsed;
 
     private bool _isBusy;
     public bool IsBusy
@@ -179,15 +177,15 @@ public partial class MainPageViewModel : ObservableObject
     public bool IsAssessmentStep => CurrentStep == 4;
     public bool IsSelectAndDeployStep => CurrentStep == 5;
 
-    public Microsoft.UI.Xaml.Visibility ConnectStepActiveVisibility => IsConnectStep ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility PrerequisitesStepActiveVisibility => IsPrerequisitesStep ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility BackupCurrentStepActiveVisibility => IsBackupCurrentStep ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility ConnectPanelVisibility => IsConnectStep ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility PrerequisitesPanelVisibility => IsPrerequisitesStep ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility BackupCurrentPanelVisibility => IsBackupCurrentStep ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+    public Visibility ConnectStepActiveVisibility => IsConnectStep ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility PrerequisitesStepActiveVisibility => IsPrerequisitesStep ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility BackupCurrentStepActiveVisibility => IsBackupCurrentStep ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility ConnectPanelVisibility => IsConnectStep ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility PrerequisitesPanelVisibility => IsPrerequisitesStep ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility BackupCurrentPanelVisibility => IsBackupCurrentStep ? Visibility.Visible : Visibility.Collapsed;
 
-    public Microsoft.UI.Xaml.Visibility AssessmentPanelVisibility => IsAssessmentStep ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility SelectAndDeployPanelVisibility => IsSelectAndDeployStep ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+    public Visibility AssessmentPanelVisibility => IsAssessmentStep ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility SelectAndDeployPanelVisibility => IsSelectAndDeployStep ? Visibility.Visible : Visibility.Collapsed;
 
     public string ConnectStepState => IsConnectStep ? "CURRENT" : IsConnectionReady ? "✓ PASSED" : "AVAILABLE";
     public string PrerequisitesStepState => IsPrerequisitesStep ? "CURRENT" : IsPrerequisitesReady ? "✓ PASSED" : CanOpenPrerequisites ? "AVAILABLE" : "LOCKED";
@@ -199,21 +197,21 @@ public partial class MainPageViewModel : ObservableObject
     /// </summary>
     public string SelectAndDeployStepState => IsSelectAndDeployStep ? "CURRENT" : CanOpenSelectAndDeploy ? "AVAILABLE" : "LOCKED";
 
-    public Microsoft.UI.Xaml.Media.Brush ConnectStepBackground => GetStepBackground(IsConnectStep, IsConnectionReady, true);
-    public Microsoft.UI.Xaml.Media.Brush PrerequisitesStepBackground => GetStepBackground(IsPrerequisitesStep, IsPrerequisitesReady, CanOpenPrerequisites);
-    public Microsoft.UI.Xaml.Media.Brush BackupStepBackground => GetStepBackground(IsBackupCurrentStep, string.Equals(BackupStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenBackupCurrent);
-    public Microsoft.UI.Xaml.Media.Brush AssessmentStepBackground => GetStepBackground(IsAssessmentStep, HasAssessmentRun, CanOpenAssessment);
-    public Microsoft.UI.Xaml.Media.Brush SelectAndDeployStepBackground => GetStepBackground(IsSelectAndDeployStep, string.Equals(DeploymentStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenSelectAndDeploy);
-    public Microsoft.UI.Xaml.Media.Brush ConnectStepForeground => GetStepForeground(IsConnectStep, IsConnectionReady, true);
-    public Microsoft.UI.Xaml.Media.Brush PrerequisitesStepForeground => GetStepForeground(IsPrerequisitesStep, IsPrerequisitesReady, CanOpenPrerequisites);
-    public Microsoft.UI.Xaml.Media.Brush BackupStepForeground => GetStepForeground(IsBackupCurrentStep, string.Equals(BackupStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenBackupCurrent);
-    public Microsoft.UI.Xaml.Media.Brush AssessmentStepForeground => GetStepForeground(IsAssessmentStep, HasAssessmentRun, CanOpenAssessment);
-    public Microsoft.UI.Xaml.Media.Brush SelectAndDeployStepForeground => GetStepForeground(IsSelectAndDeployStep, string.Equals(DeploymentStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenSelectAndDeploy);
-    public Microsoft.UI.Xaml.Media.Brush ConnectStepBorderBrush => GetStepBorderBrush(IsConnectStep, IsConnectionReady, true);
-    public Microsoft.UI.Xaml.Media.Brush PrerequisitesStepBorderBrush => GetStepBorderBrush(IsPrerequisitesStep, IsPrerequisitesReady, CanOpenPrerequisites);
-    public Microsoft.UI.Xaml.Media.Brush BackupStepBorderBrush => GetStepBorderBrush(IsBackupCurrentStep, string.Equals(BackupStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenBackupCurrent);
-    public Microsoft.UI.Xaml.Media.Brush AssessmentStepBorderBrush => GetStepBorderBrush(IsAssessmentStep, HasAssessmentRun, CanOpenAssessment);
-    public Microsoft.UI.Xaml.Media.Brush SelectAndDeployStepBorderBrush => GetStepBorderBrush(IsSelectAndDeployStep, string.Equals(DeploymentStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenSelectAndDeploy);
+    public Brush ConnectStepBackground => GetStepBackground(IsConnectStep, IsConnectionReady, true);
+    public Brush PrerequisitesStepBackground => GetStepBackground(IsPrerequisitesStep, IsPrerequisitesReady, CanOpenPrerequisites);
+    public Brush BackupStepBackground => GetStepBackground(IsBackupCurrentStep, string.Equals(BackupStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenBackupCurrent);
+    public Brush AssessmentStepBackground => GetStepBackground(IsAssessmentStep, HasAssessmentRun, CanOpenAssessment);
+    public Brush SelectAndDeployStepBackground => GetStepBackground(IsSelectAndDeployStep, string.Equals(DeploymentStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenSelectAndDeploy);
+    public Brush ConnectStepForeground => GetStepForeground(IsConnectStep, IsConnectionReady, true);
+    public Brush PrerequisitesStepForeground => GetStepForeground(IsPrerequisitesStep, IsPrerequisitesReady, CanOpenPrerequisites);
+    public Brush BackupStepForeground => GetStepForeground(IsBackupCurrentStep, string.Equals(BackupStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenBackupCurrent);
+    public Brush AssessmentStepForeground => GetStepForeground(IsAssessmentStep, HasAssessmentRun, CanOpenAssessment);
+    public Brush SelectAndDeployStepForeground => GetStepForeground(IsSelectAndDeployStep, string.Equals(DeploymentStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenSelectAndDeploy);
+    public Brush ConnectStepBorderBrush => GetStepBorderBrush(IsConnectStep, IsConnectionReady, true);
+    public Brush PrerequisitesStepBorderBrush => GetStepBorderBrush(IsPrerequisitesStep, IsPrerequisitesReady, CanOpenPrerequisites);
+    public Brush BackupStepBorderBrush => GetStepBorderBrush(IsBackupCurrentStep, string.Equals(BackupStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenBackupCurrent);
+    public Brush AssessmentStepBorderBrush => GetStepBorderBrush(IsAssessmentStep, HasAssessmentRun, CanOpenAssessment);
+    public Brush SelectAndDeployStepBorderBrush => GetStepBorderBrush(IsSelectAndDeployStep, string.Equals(DeploymentStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase), CanOpenSelectAndDeploy);
 
     /// <summary>
     /// Priority is current, then passed, then available, then locked. A locked step uses alpha 12
@@ -379,10 +377,10 @@ public partial class MainPageViewModel : ObservableObject
         }
     }
 
-    public Microsoft.UI.Xaml.Visibility ConnectionReadyVisibility => IsConnectionReady ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility PrerequisitesReadyVisibility => IsPrerequisitesReady ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility BackupReadyVisibility => IsBackupExportComplete ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility AssessmentCompleteVisibility => HasAssessmentRun ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+    public Visibility ConnectionReadyVisibility => IsConnectionReady ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility PrerequisitesReadyVisibility => IsPrerequisitesReady ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility BackupReadyVisibility => IsBackupExportComplete ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility AssessmentCompleteVisibility => HasAssessmentRun ? Visibility.Visible : Visibility.Collapsed;
 
     public bool CanOpenPrerequisites => IsConnectionReady;
 
