@@ -1076,7 +1076,6 @@ public partial class MainPageViewModel : ObservableObject
             AssessmentDetails = string.IsNullOrWhiteSpace(result.ConsoleOutput)
                 ? $"Assessment process finished with exit code {result.ExitCode}, but produced no console output."
                 : result.ConsoleOutput;
-            return;
         }
         catch (Exception ex)
         {
@@ -1086,7 +1085,6 @@ public partial class MainPageViewModel : ObservableObject
             AssessmentFindings.Clear();
             DeploymentSelectionCategories.Clear();
             AssessmentCountItems.Add("Assessment execution: ERROR");
-            return;
         }
         finally
         {
@@ -1205,7 +1203,7 @@ public partial class MainPageViewModel : ObservableObject
         {
             IsBusy = true;
             DeploymentStatus = "RUNNING";
-            DeploymentDetails = $"Running selective deployment ...";
+            DeploymentDetails = "Running selective deployment ...";
 
             // Passes the whole category tree with unchecked nodes included, not a filtered list of
             // checked leaves.
@@ -1356,8 +1354,7 @@ public partial class MainPageViewModel : ObservableObject
         // and ERROR rows never reach the tree.
         var missingItems = AssessmentFindings
             .Where(finding => IsDeployableCategory(finding.Category))
-            .Where(finding => finding.Status.Equals("FAIL", StringComparison.OrdinalIgnoreCase))
-            .AsEnumerable();
+            .Where(finding => finding.Status.Equals("FAIL", StringComparison.OrdinalIgnoreCase));
 
         // Without a license, a finding stays in the tree if any one of Item, Expected or Message
         // is allowed for free evaluation.
@@ -1394,7 +1391,6 @@ public partial class MainPageViewModel : ObservableObject
 
             foreach (var finding in group.OrderBy(f => f.Item, StringComparer.OrdinalIgnoreCase))
             {
-                var alreadyPresent = false;
                 // Leaves keep the raw finding category, such as "AD-Group", rather than the
                 // display label. FindLeaf and the dependency rules compare against those raw
                 // values.
@@ -1406,13 +1402,13 @@ public partial class MainPageViewModel : ObservableObject
                     Message = finding.Message,
                     Expected = finding.Expected,
                     Actual = finding.Actual,
-                    IsAlreadyPresent = alreadyPresent,
+                    IsAlreadyPresent = false,
                     IsSelectable = true
                 };
 
                 // The initial checked state is set before the handler is attached, so building the
                 // tree never starts a dependency pass per node.
-                childNode.SetCheckedInternal(alreadyPresent);
+                childNode.SetCheckedInternal(false);
                 childNode.PropertyChanged += DeploymentSelectionNode_PropertyChanged;
                 categoryNode.AddChild(childNode);
             }
